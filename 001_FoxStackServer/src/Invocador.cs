@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using Talvivio.Mcp.Core.Protocolo;
 
 namespace FoxStack.Server;
 

@@ -6,6 +6,8 @@ using FoxStack.Server;
 
 public static class Functions
 {
+public static int Main(string[] args) => Start(args);
+
 public static int Start(string[] args)
 {
     // Los verbos que no son el servidor MCP se despachan antes de todo lo demás.

@@ -14,12 +14,6 @@ public class SelloLeido
     public string Vence { get; set; }
 }
 
-/// <summary>Reads a license, so that the way it is checked can be swapped. The tests use one of their own.</summary>
-public interface IValidadorDeSello
-{
-    SelloLeido Validar(string jwt);
-}
-
 /// <summary>Reads a license with Talvivio.</summary>
 public class ValidadorTalvivio : IValidadorDeSello
 {
