@@ -90,7 +90,7 @@ public sealed class Foxstack : IDisposable
             string l;
             if (!_lineas.TryTake(out l, 60000)) throw new TimeoutException("foxstack did not answer " + linea);
             System.Text.Json.Nodes.JsonNode r = System.Text.Json.Nodes.JsonNode.Parse(l);
-            if (r["id"] == null) { lock (Avisos) Avisos.Add(l); continue; }
+            if (!r.AsObject().ContainsKey("id")) { lock (Avisos) Avisos.Add(l); continue; }
             return r;
         }
     }
