@@ -119,14 +119,12 @@ namespace Talvivio.Mcp
 				}
 			}
 			catch (Exception) { }
-			if (_process == oProcess)
+			// Un Close previo ya dejo su motivo: este no lo pisa.
+			if (_open)
 			{
-				if (_open)
-				{
-					_lastError = cMotivo;
-				}
-				_open = false;
+				_lastError = cMotivo;
 			}
+			_open = false;
 			oInbox.CompleteAdding();
 		}
 

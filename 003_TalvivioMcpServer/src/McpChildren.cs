@@ -135,7 +135,6 @@ namespace Talvivio.Mcp.Server
     /// <summary>What Status() says of one child.</summary>
     public class McpChildStatus
     {
-        public string Alias { get; set; }
         public bool Alive { get; set; }
         public int Published { get; set; }
         /// <summary>Why the child is down; null while it is alive.</summary>
@@ -466,7 +465,6 @@ namespace Talvivio.Mcp.Server
             foreach (McpChild child in Alive)
             {
                 McpChildStatus status = new McpChildStatus();
-                status.Alias = child.Alias;
                 status.Alive = child.IsAlive;
                 status.Published = child.Published;
                 status.Reason = child.Reason;
