@@ -34,6 +34,22 @@ public class ServidorTests
         Assert.NotNull(fx.Pide("ping")["result"]);
         Assert.Equal(-32601, (int)fx.Pide("resources/subscribe")["error"]["code"]);
         Assert.Equal(-32700, (int)fx.Linea("this is not json")["error"]["code"]);
+        JsonNode arreglo = fx.Linea("[1,2]");
+        Assert.Equal(-32600, (int)arreglo["error"]["code"]);
+        Assert.Null(arreglo["id"]);
+    }
+
+    // Ctrl+C cancels the token foxstack hands to its stdio transport: it ends even while no line comes.
+    [Fact]
+    public async System.Threading.Tasks.Task ElTransporteTerminaAlCancelarAunqueNoLleguenLineas()
+    {
+        using var tubo = new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.In);
+        using var escritor = new System.IO.Pipes.AnonymousPipeClientStream(System.IO.Pipes.PipeDirection.Out, tubo.ClientSafePipeHandle);
+        var transporte = new Talvivio.Mcp.Server.StdioTransport(new Talvivio.Mcp.Server.McpServer(new Talvivio.Mcp.Server.McpServerInfo("x")), null, new StreamReader(tubo), new StringWriter());
+        using CancellationTokenSource cts = new CancellationTokenSource(300);
+        System.Threading.Tasks.Task corre = transporte.RunAsync(cts.Token);
+        Assert.Same(corre, await System.Threading.Tasks.Task.WhenAny(corre, System.Threading.Tasks.Task.Delay(10000)));
+        Assert.True(corre.IsCanceled);
     }
 
     [Fact]

@@ -308,6 +308,9 @@ namespace Talvivio.Mcp.Server {
 			// Cannot read the id, so it is unknown (a Null id reply).
 			if (sobre == null)
 				return BuildReplyError(null, -32700, "Parse error: the request is not valid JSON");
+			// Valid JSON that is not an object (an array, a number, a string) is no request either.
+			if (!(sobre is JsonObject))
+				return BuildReplyError(null, -32600, "Invalid Request: the message must be a JSON object");
 			// The id tells requests (reply) from notifications (no reply). Keep the id text
 			// verbatim: it may be a number, a string, or null, and we echo it back unchanged.
 			JsonNode idNodo = sobre["id"];
@@ -362,6 +365,8 @@ namespace Talvivio.Mcp.Server {
 				}
 			} catch (McpProtocolException ex) {
 				return BuildReplyError(idJson, ex.Code, ex.Message);
+			} catch (OperationCanceledException) when (ct.IsCancellationRequested) {
+				throw; // the transport's cancel: it writes no reply
 			} catch (Exception ex) {
 				_log.LogError("Error dispatching '{0}': {1}", metodo, ex.Message);
 				return BuildReplyError(idJson, -32603, "Internal error handling '" + metodo + "': " + ex.Message);

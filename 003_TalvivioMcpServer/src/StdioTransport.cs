@@ -62,7 +62,7 @@ public class StdioTransport {
 		_salida = (string mensaje) => EmitirAsync(mensaje, salida);
 		_server.AttachOutbound(_salida);
 		try {
-			string linea = await entrada.ReadLineAsync();
+			string linea = await entrada.ReadLineAsync().WaitAsync(ct);
 			while (linea != null) {
 				if (ct.IsCancellationRequested) {
 					break;
@@ -75,7 +75,7 @@ public class StdioTransport {
 				} else {
 					Anotar(tarea);
 				}
-				linea = await entrada.ReadLineAsync();
+				linea = await entrada.ReadLineAsync().WaitAsync(ct);
 			}
 		} finally {
 			// The outbound hook is detached before closing, so no new server messages are queued
