@@ -56,6 +56,12 @@ public class ClientTests
             Assert.True(suma.Ok);
             Assert.False(suma.IsError);
             Assert.Contains("\"42\"", suma.ContentJson);
+            if (sse)
+            {
+                // echo's log goes before its reply on the same event stream, each an event of its own.
+                Assert.True(McpTools.Call(s, "echo", "{\"text\":\"hola\"}", 5000).Ok);
+                Assert.Contains(s.Notifications, n => n.Contains("echo: hola"));
+            }
 
             string sesion = t.SessionId;
             s.StopReader();
@@ -82,6 +88,9 @@ public class ClientTests
             Assert.False(r.Ok);
             Assert.Equal(McpTools.RPC_ERROR, r.Reason);
             Assert.Contains("initialize", r.RpcMessage);
+            // Greeting again, as the message says, opens a new session.
+            Assert.False(s.Initialize("tests", "1.0", 10000).IsError);
+            Assert.True(McpTools.Call(s, "add", "{\"a\":1,\"b\":1}", 10000).Ok);
             t.Close();
         }
     }

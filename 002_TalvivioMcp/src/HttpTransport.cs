@@ -224,7 +224,9 @@ namespace Talvivio.Mcp
 				// exactamente "esa sesion ya no existe en el servidor, volvé a saludar" - asi lo
 				// manda la spec (Una sesión terminada DEBE responder con HTTP 404 a las
 				// solicitudes que llevan ese Mcp-Session-Id). Fuera del contexto de una sesion,
-				// 404 sigue siendo un recurso que no existe.
+				// 404 sigue siendo un recurso que no existe. El numero muerto se olvida, para
+				// que el nuevo 'initialize' salga sin sesion.
+				_sessionId = "";
 				_lastError = "La sesion ya no existe en el servidor: hay que volver a saludar (initialize)";
 				return false;
 			}
@@ -440,11 +442,16 @@ namespace Talvivio.Mcp
 			}
 
 			StringBuilder oEvent = new StringBuilder();
-			// Every data: line in the body is joined into one message, so a body with several
-			// events reaches the inbox as a single joined string.
+			// The data: lines of one event are joined into one message, and a blank line closes
+			// the event, so each event of the body reaches the inbox on its own.
 			foreach (string cRawLine in t.Split(Convert.ToChar(10)))
 			{
 				string cLine = cRawLine.TrimEnd(Convert.ToChar(13));
+				if (cLine.Length == 0 && oEvent.Length > 0)
+				{
+					_inbox.Enqueue(oEvent.ToString());
+					oEvent.Clear();
+				}
 				if (cLine.StartsWith("data:"))
 				{
 					if (oEvent.Length > 0)

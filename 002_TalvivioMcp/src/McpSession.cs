@@ -339,31 +339,35 @@ namespace Talvivio.Mcp
 				return;
 			}
 
-			if (oCall.State != CallState.PENDING)
+			// La llamada se bloquea para que Await (por tiempo) y Cancel no la cierren a la vez.
+			lock (oCall)
 			{
-				// Respuesta tardía de una llamada que ya se cerro por otra vía (por
-				// ejemplo, por Cancel o por tiempo). Va al buzon de notificaciones en
-				// lugar de descartarse.
-				PushNotification(cLine);
-				PushEvent(EV_NOTIFICATION, cLine);
-				return;
-			}
+				if (oCall.State != CallState.PENDING)
+				{
+					// Respuesta tardía de una llamada que ya se cerro por otra vía (por
+					// ejemplo, por Cancel o por tiempo). Va al buzon de notificaciones en
+					// lugar de descartarse.
+					PushNotification(cLine);
+					PushEvent(EV_NOTIFICATION, cLine);
+					return;
+				}
 
-			// Response is stored before State changes and before Signal is set, so a woken waiter
-			// always finds it.
-			RpcResponse oResponse = JsonRpc.Parse(cLine);
-			oCall.Response = oResponse;
-			if (oResponse.IsError)
-			{
-				oCall.State = CallState.ERROR;
-				PushEvent(EV_FAILED, DescribeCall(oCall));
+				// Response is stored before State changes and before Signal is set, so a woken waiter
+				// always finds it.
+				RpcResponse oResponse = JsonRpc.Parse(cLine);
+				oCall.Response = oResponse;
+				if (oResponse.IsError)
+				{
+					oCall.State = CallState.ERROR;
+					PushEvent(EV_FAILED, DescribeCall(oCall));
+				}
+				else
+				{
+					oCall.State = CallState.DONE;
+					PushEvent(EV_COMPLETED, DescribeCall(oCall));
+				}
+				oCall.Signal.Set();
 			}
-			else
-			{
-				oCall.State = CallState.DONE;
-				PushEvent(EV_COMPLETED, DescribeCall(oCall));
-			}
-			oCall.Signal.Set();
 		}
 
 		private void OnClosed(string cMotivo)
@@ -426,8 +430,15 @@ namespace Talvivio.Mcp
 			// notifications. The entry stays in the dictionary until it is pruned.
 			if (!oCall.Signal.Wait(nTimeoutMs))
 			{
-				oCall.State = CallState.TIMEOUT;
-				oCall.Response = JsonRpc.Fail(-32001, "El servidor no contesto a '" + oCall.MethodName + "' en " + nTimeoutMs + " ms");
+				lock (oCall)
+				{
+					// Si la respuesta llego justo al vencer el tope, vale la respuesta.
+					if (oCall.State == CallState.PENDING)
+					{
+						oCall.State = CallState.TIMEOUT;
+						oCall.Response = JsonRpc.Fail(-32001, "El servidor no contesto a '" + oCall.MethodName + "' en " + nTimeoutMs + " ms");
+					}
+				}
 				return oCall.Response;
 			}
 
@@ -472,15 +483,18 @@ namespace Talvivio.Mcp
 			{
 				return false;
 			}
-			if (oCall.State != CallState.PENDING)
-			{
-				return false;
-			}
 			// State and Response are set before the signal so the woken waiter sees CANCELLED. The
 			// cancel notice is sent even if the HTTP send fails.
-			oCall.State = CallState.CANCELLED;
-			oCall.Response = JsonRpc.Fail(-32000, "Cancelada por el llamante");
-			oCall.Signal.Set();
+			lock (oCall)
+			{
+				if (oCall.State != CallState.PENDING)
+				{
+					return false;
+				}
+				oCall.State = CallState.CANCELLED;
+				oCall.Response = JsonRpc.Fail(-32000, "Cancelada por el llamante");
+				oCall.Signal.Set();
+			}
 			Notify("notifications/cancelled", "{\"requestId\":" + Json.Text(cId) + "}");
 			return true;
 		}

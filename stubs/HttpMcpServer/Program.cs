@@ -1,11 +1,13 @@
 // Stand-in for a remote Streamable HTTP MCP server (none can be had here): answers on 127.0.0.1 with 003's McpServer.
 // Usage: dotnet run --project stubs/HttpMcpServer -- [--port 8765] [--sse]
-//   POST  one JSON-RPC message -> its reply as application/json (or text/event-stream with --sse);
+//   POST  one JSON-RPC message -> its reply as application/json (or text/event-stream with --sse, where the
+//         messages the server sends while answering, such as echo's log, go first on the same stream);
 //         a notification -> 202. initialize hands out an Mcp-Session-Id, required after it (404 when unknown).
-//   GET   with the session -> an event stream carrying the server's own messages (the echo tool logs on it).
+//   GET   with the session -> an event stream carrying the server's own messages sent outside a POST's stream.
 //   DELETE with the session -> ends the session.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
@@ -22,6 +24,7 @@ public static class HttpMcpServer
 	{
 		public McpServer Server;
 		public BlockingCollection<string> Outbound = new BlockingCollection<string>();
+		public List<string> Related;
 	}
 
 	private static readonly ConcurrentDictionary<string, Session> _sessions = new ConcurrentDictionary<string, Session>();
@@ -47,7 +50,7 @@ public static class HttpMcpServer
 	private static McpServer NewServer(Session session)
 	{
 		McpServer server = new McpServer(new McpServerInfo("http-stub", "A stand-in Streamable HTTP MCP server with echo and add."));
-		server.AddTool("echo", "Answers with the text it is given, and logs it on the return stream.",
+		server.AddTool("echo", "Answers with the text it is given, and logs it.",
 			"{\"type\":\"object\",\"properties\":{\"text\":{\"type\":\"string\"}},\"required\":[\"text\"]}",
 			async (JsonNode a, CancellationToken ct) => {
 				string text = McpArgs.Str(a, "text", "");
@@ -66,7 +69,9 @@ public static class HttpMcpServer
 				return Task.FromResult(McpToolResult.Text(sum.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 			});
 		server.AttachOutbound((string message) => {
-			session.Outbound.Add(message);
+			List<string> related = session.Related;
+			if (related != null) related.Add(message);
+			else session.Outbound.Add(message);
 			return Task.CompletedTask;
 		});
 		return server;
@@ -115,10 +120,14 @@ public static class HttpMcpServer
 				_sessions[id] = session;
 			}
 			resp.Headers[SESSION_HEADER] = id;
+			List<string> related = _sse ? new List<string>() : null;
+			session.Related = related;
 			string reply = await session.Server.ProcessLineAsync(body, CancellationToken.None);
+			session.Related = null;
 			if (reply == null) { Finish(resp, 202, ""); return; }
 			if (_sse) {
 				resp.ContentType = "text/event-stream";
+				foreach (string sent in related) await WriteEvent(resp.OutputStream, sent);
 				await WriteEvent(resp.OutputStream, reply);
 				resp.Close();
 			} else {
