@@ -71,9 +71,12 @@ namespace FoxStack.Server
         psi.StandardOutputEncoding = new UTF8Encoding(false);
         psi.StandardErrorEncoding = new UTF8Encoding(false);
 
-        Process proceso = new Process();
+        // Disposed when the try ends, so its handle and pipes do not wait for the finalizer; the
+        // readers of a redirected stream are closed apart, as Process leaves them to their user.
+        using Process proceso = new Process();
         proceso.StartInfo = psi;
         proceso.Start();
+        using System.IO.StreamReader salida = proceso.StandardOutput, errores = proceso.StandardError;
 
         // Los dos flujos se leen a la vez: así ninguno llena su búfer y bloquea al CLI.
         Task<string> lecturaOut = proceso.StandardOutput.ReadToEndAsync();

@@ -117,7 +117,7 @@ public static class GeneradorVfp
         // An empty caption is left out rather than written as "".
         if (!string.IsNullOrEmpty(titulo))
         {
-            sb.Append(tab + tab + "Caption = " + DQ + titulo + DQ);
+            sb.Append(tab + tab + "Caption = " + Literal(titulo));
             sb.Append(CRLF);
         }
         sb.Append(tab + tab + "DoCreate = .T.");
@@ -184,7 +184,7 @@ public static class GeneradorVfp
         string titulo = Json.Cadena(ctrl, "caption", null);
         // The caption is written only when the key is present. An empty string still gives Caption
         // = "".
-        if (titulo != null) props.Add("Caption = " + DQ + titulo + DQ);
+        if (titulo != null) props.Add("Caption = " + Literal(titulo));
         props.Add("Height = " + Json.Entero(ctrl, "height", 0).ToString());
         props.Add("Left = " + Json.Entero(ctrl, "left", 0).ToString());
         // TabIndex is emitted only when given, so a control without it carries no TabIndex line.
@@ -343,6 +343,15 @@ public static class GeneradorVfp
         if (texto == "false") return ".F.";
         if (texto == "null") return ".NULL.";
         return texto;
+    }
+
+    // A VFP string has no escape: a text with a double quote goes between single quotes, and one
+    // with both kinds of quote between brackets.
+    static string Literal(string texto)
+    {
+        if (!texto.Contains(DQ)) return DQ + texto + DQ;
+        if (!texto.Contains("'")) return "'" + texto + "'";
+        return "[" + texto + "]";
     }
 
     static string TextoDe(JsonNode nodo)

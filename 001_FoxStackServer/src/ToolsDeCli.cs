@@ -171,8 +171,11 @@ namespace FoxStack.Server
             new ToolsGenerador(_cfg).Registrar(servidor);
             new Prompts(_cfg).Registrar(servidor);
             // Instructions are built after everything is registered so the child blocks and the
-            // evaluation line see all providers.
-            ActualizaInstrucciones();
+            // evaluation line see all providers; under the lock, as a late publication may rebuild them.
+            lock (_candado)
+            {
+                ActualizaInstrucciones();
+            }
             return servidor;
         }
 
@@ -827,7 +830,11 @@ namespace FoxStack.Server
                     }
                 }
             }
-            ActualizaInstrucciones();
+            // Under the same lock as a reload or a late publication, which rebuild them too.
+            lock (_candado)
+            {
+                ActualizaInstrucciones();
+            }
         }
 
         public void Cerrar()
