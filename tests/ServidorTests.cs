@@ -1,9 +1,12 @@
 using System;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading;
+using System.Threading.Tasks;
+using Talvivio.Mcp.Server;
 using Xunit;
 
 // 001: every job of the server, foxstack started as a process and spoken to over stdio.
@@ -41,14 +44,14 @@ public class ServidorTests
 
     // Ctrl+C cancels the token foxstack hands to its stdio transport: it ends even while no line comes.
     [Fact]
-    public async System.Threading.Tasks.Task ElTransporteTerminaAlCancelarAunqueNoLleguenLineas()
+    public async Task ElTransporteTerminaAlCancelarAunqueNoLleguenLineas()
     {
-        using var tubo = new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.In);
-        using var escritor = new System.IO.Pipes.AnonymousPipeClientStream(System.IO.Pipes.PipeDirection.Out, tubo.ClientSafePipeHandle);
-        var transporte = new Talvivio.Mcp.Server.StdioTransport(new Talvivio.Mcp.Server.McpServer(new Talvivio.Mcp.Server.McpServerInfo("x")), null, new StreamReader(tubo), new StringWriter());
+        using var tubo = new AnonymousPipeServerStream(PipeDirection.In);
+        using var escritor = new AnonymousPipeClientStream(PipeDirection.Out, tubo.ClientSafePipeHandle);
+        var transporte = new StdioTransport(new McpServer(new McpServerInfo("x")), null, new StreamReader(tubo), new StringWriter());
         using CancellationTokenSource cts = new CancellationTokenSource(300);
-        System.Threading.Tasks.Task corre = transporte.RunAsync(cts.Token);
-        Assert.Same(corre, await System.Threading.Tasks.Task.WhenAny(corre, System.Threading.Tasks.Task.Delay(10000)));
+        Task corre = transporte.RunAsync(cts.Token);
+        Assert.Same(corre, await Task.WhenAny(corre, Task.Delay(10000)));
         Assert.True(corre.IsCanceled);
     }
 
