@@ -4,10 +4,6 @@ using System.Text.Json.Nodes;
 using System.Text.Encodings.Web;
 using System.Text.Unicode;
 
-public static class Functions
-{
-}
-
 namespace Talvivio.Mcp.Server
 {
     /// <summary>
