@@ -307,10 +307,10 @@ namespace Talvivio.Mcp.Server {
 			}
 			// Cannot read the id, so it is unknown (a Null id reply).
 			if (sobre == null)
-				return BuildReplyError(null, -32700, "Parse error: the request is not valid JSON");
+				return BuildReplyError(null, McpErrorCodes.ParseError, "Parse error: the request is not valid JSON");
 			// Valid JSON that is not an object (an array, a number, a string) is no request either.
 			if (!(sobre is JsonObject))
-				return BuildReplyError(null, -32600, "Invalid Request: the message must be a JSON object");
+				return BuildReplyError(null, McpErrorCodes.InvalidRequest, "Invalid Request: the message must be a JSON object");
 			// The id tells requests (reply) from notifications (no reply). Keep the id text
 			// verbatim: it may be a number, a string, or null, and we echo it back unchanged.
 			JsonNode idNodo = sobre["id"];
@@ -321,13 +321,13 @@ namespace Talvivio.Mcp.Server {
 
 			JsonNode nMethod = sobre["method"];
 			if (nMethod == null)
-				return BuildReplyError(idJson, -32600, "Invalid Request: 'method' is missing");
+				return BuildReplyError(idJson, McpErrorCodes.InvalidRequest, "Invalid Request: 'method' is missing");
 			string metodo = null;
 			try { metodo = nMethod.GetValue<string>(); } catch (Exception) {
 				metodo = null;
 			}
 			if (string.IsNullOrEmpty(metodo))
-				return BuildReplyError(idJson, -32600, "Invalid Request: 'method' must be a string");
+				return BuildReplyError(idJson, McpErrorCodes.InvalidRequest, "Invalid Request: 'method' must be a string");
 			// Notifications have no id and no reply. Already caught above (no id), but guarded
 			// again in case a client sends an id on a notifications/* message.
 			if (metodo.StartsWith("notifications/", StringComparison.Ordinal)) return null;
@@ -361,7 +361,7 @@ namespace Talvivio.Mcp.Server {
 						return BuildReply(idJson, res);
 					}
 					default:
-						return BuildReplyError(idJson, -32601, "Method not found: " + metodo);
+						return BuildReplyError(idJson, McpErrorCodes.MethodNotFound, "Method not found: " + metodo);
 				}
 			} catch (McpProtocolException ex) {
 				return BuildReplyError(idJson, ex.Code, ex.Message);
@@ -369,7 +369,7 @@ namespace Talvivio.Mcp.Server {
 				throw; // the transport's cancel: it writes no reply
 			} catch (Exception ex) {
 				_log.LogError("Error dispatching '{0}': {1}", metodo, ex.Message);
-				return BuildReplyError(idJson, -32603, "Internal error handling '" + metodo + "': " + ex.Message);
+				return BuildReplyError(idJson, McpErrorCodes.InternalError, "Internal error handling '" + metodo + "': " + ex.Message);
 			}
 		}
 
@@ -377,10 +377,10 @@ namespace Talvivio.Mcp.Server {
 
 		private async Task<JsonNode> HandleToolCallAsync(JsonNode paramsNodo, CancellationToken ct) {
 			if (paramsNodo == null)
-				throw new McpProtocolException(-32602, "tools/call has no 'params'");
+				throw new McpProtocolException(McpErrorCodes.InvalidParams, "tools/call has no 'params'");
 			string nombre = ArgStr(paramsNodo, "name", null);
 			if (string.IsNullOrWhiteSpace(nombre))
-				throw new McpProtocolException(-32602, "tools/call: 'params.name' must be a non-empty string");
+				throw new McpProtocolException(McpErrorCodes.InvalidParams, "tools/call: 'params.name' must be a non-empty string");
 
 			McpTool tool = FindTool(nombre);
 			if (tool == null) {
@@ -392,7 +392,7 @@ namespace Talvivio.Mcp.Server {
 				if (delCanal != null) return delCanal;
 				JsonNode delHook = PreguntarPorToolDesconocida(nombre);
 				if (delHook != null) return delHook;
-				throw new McpProtocolException(-32602, "Unknown tool: " + nombre);
+				throw new McpProtocolException(McpErrorCodes.InvalidParams, "Unknown tool: " + nombre);
 			}
 			JsonNode args = paramsNodo["arguments"];
 			JsonNode resultado = null;
@@ -578,20 +578,20 @@ namespace Talvivio.Mcp.Server {
 		private async Task<JsonNode> HandlePromptGetAsync(JsonNode paramsNodo,
 		                                                  CancellationToken ct) {
 			if (paramsNodo == null)
-				throw new McpProtocolException(-32602, "prompts/get has no 'params'");
+				throw new McpProtocolException(McpErrorCodes.InvalidParams, "prompts/get has no 'params'");
 			string nombre = ArgStr(paramsNodo, "name", null);
 			if (string.IsNullOrWhiteSpace(nombre))
-				throw new McpProtocolException(-32602,
+				throw new McpProtocolException(McpErrorCodes.InvalidParams,
 					"prompts/get: 'params.name' must be a non-empty string");
 			McpPrompt prompt = FindPrompt(nombre);
 			if (prompt == null)
-				throw new McpProtocolException(-32602, "Unknown prompt: " + nombre);
+				throw new McpProtocolException(McpErrorCodes.InvalidParams, "Unknown prompt: " + nombre);
 			JsonNode args = paramsNodo["arguments"];
 			// A required argument missing is an INVALID PARAMS error, never a
 			// garbled message built from a hole.
 			foreach (McpPromptArg arg in prompt.Arguments)
 				if (arg.Required && !McpArgs.Has(args, arg.Name))
-					throw new McpProtocolException(-32602, "Prompt '" + nombre +
+					throw new McpProtocolException(McpErrorCodes.InvalidParams, "Prompt '" + nombre +
 						"' needs the argument '" + arg.Name + "'.");
 			string texto = null;
 			try {
@@ -600,7 +600,7 @@ namespace Talvivio.Mcp.Server {
 				throw; // let the transport share of the cancel logic handle it
 			} catch (Exception ex) {
 				_log.LogError("Prompt '{0}' failed: {1}", nombre, ex.Message);
-				throw new McpProtocolException(-32603, "Prompt '" + nombre +
+				throw new McpProtocolException(McpErrorCodes.InternalError, "Prompt '" + nombre +
 					"' could not be built: " + ex.Message);
 			}
 			JsonObject content = new JsonObject();
@@ -619,14 +619,14 @@ namespace Talvivio.Mcp.Server {
 
 		private async Task<JsonNode> HandleResourceReadAsync(JsonNode paramsNodo, CancellationToken ct) {
 			if (paramsNodo == null)
-				throw new McpProtocolException(-32602, "resources/read has no 'params'");
+				throw new McpProtocolException(McpErrorCodes.InvalidParams, "resources/read has no 'params'");
 			string uri = ArgStr(paramsNodo, "uri", null);
 			if (string.IsNullOrWhiteSpace(uri))
-				throw new McpProtocolException(-32602, "resources/read: 'params.uri' must be a non-empty string");
+				throw new McpProtocolException(McpErrorCodes.InvalidParams, "resources/read: 'params.uri' must be a non-empty string");
 
 			McpResource recurso = FindResource(uri);
 			if (recurso == null)
-				throw new McpProtocolException(-32602, "Unknown resource: " + uri);
+				throw new McpProtocolException(McpErrorCodes.InvalidParams, "Unknown resource: " + uri);
 			string texto = null;
 			try {
 				texto = await recurso.Handler(uri, ct);
@@ -634,7 +634,7 @@ namespace Talvivio.Mcp.Server {
 				throw; // let the transport share of the cancel logic handle it
 			} catch (Exception ex) {
 				_log.LogError("Resource '{0}' failed to read: {1}", uri, ex.Message);
-				throw new McpProtocolException(-32603, "Resource '" + uri + "' could not be read: " + ex.Message);
+				throw new McpProtocolException(McpErrorCodes.InternalError, "Resource '" + uri + "' could not be read: " + ex.Message);
 			}
 			JsonObject content = new JsonObject();
 			content["uri"] = JsonValue.Create(uri);

@@ -24,9 +24,9 @@ public class StdioTransport {
 	private System.IO.TextWriter _salidaFija;
 	private bool _cerrado;
 	private McpOutbound _salida;
-	public StdioTransport(McpServer servidor) : this(servidor, null as ILogger) {
+	public StdioTransport(McpServer servidor) : this(servidor, null) {
 	}
-	public StdioTransport(McpServer servidor, ILogger log) : this(servidor, log, null as System.IO.TextReader, null as System.IO.TextWriter) {
+	public StdioTransport(McpServer servidor, ILogger log) : this(servidor, log, null, null) {
 	}
 	public StdioTransport(McpServer servidor, ILogger log, System.IO.TextReader entrada, System.IO.TextWriter salida) {
 		if (servidor == null) {
@@ -59,7 +59,7 @@ public class StdioTransport {
 			enConsola.AutoFlush = true;
 			salida = enConsola;
 		}
-		_salida = (string mensaje) => EmitirAsync(mensaje, salida);
+		_salida = mensaje => EmitirAsync(mensaje, salida);
 		_server.AttachOutbound(_salida);
 		try {
 			string linea = await entrada.ReadLineAsync().WaitAsync(ct);
@@ -91,7 +91,7 @@ public class StdioTransport {
 			// Completed tasks are pruned only once more than 16 are tracked, keeping the list
 			// short without scanning on every add.
 			if (_enVuelo.Count > 16) {
-				_enVuelo.RemoveAll((Task t) => t.IsCompleted);
+				_enVuelo.RemoveAll(t => t.IsCompleted);
 			}
 		}
 	}
@@ -104,12 +104,12 @@ public class StdioTransport {
 		if (pendientes.Length != 0) {
 			try {
 				Task todas = Task.WhenAll(pendientes);
-				// Waits at most 30 seconds; replies still running after that are abandoned, not
-				// cancelled.
-				Task temporizador = Task.Delay(TimeSpan.FromSeconds(30.0));
+				// Waits at most SEGUNDOS_DE_CIERRE seconds; replies still running after that are
+				// abandoned, not cancelled.
+				Task temporizador = Task.Delay(TimeSpan.FromSeconds(SEGUNDOS_DE_CIERRE));
 				Task quien = await Task.WhenAny(todas, temporizador);
 				if (quien != todas) {
-					_log.LogWarning("Shutting down with {0} response(s) still in flight after {1} s", pendientes.Length, 30);
+					_log.LogWarning("Shutting down with {0} response(s) still in flight after {1} s", pendientes.Length, SEGUNDOS_DE_CIERRE);
 				}
 			} catch (Exception e) {
 				_log.LogError("Failed waiting for the in-flight responses: {0}", e.Message);
@@ -135,12 +135,10 @@ public class StdioTransport {
 		string respuesta = null;
 		try {
 			respuesta = await _server.ProcessLineAsync(linea, ct);
-		} catch (OperationCanceledException e) {
-			string cancelado = e.Message;
+		} catch (OperationCanceledException) {
 			respuesta = null;
-		} catch (Exception e2) {
-			string error = e2.Message;
-			_log.LogError("Unhandled exception processing a line: {0}", error);
+		} catch (Exception e) {
+			_log.LogError("Unhandled exception processing a line: {0}", e.Message);
 			respuesta = null;
 		}
 		// A null or empty reply, including after cancellation or an error, writes nothing.
@@ -181,8 +179,7 @@ public class StdioTransport {
 				_escritura.Release();
 			}
 		} catch (Exception e) {
-			string error = e.Message;
-			_log.LogWarning("Failed sending a server message: {0}", error);
+			_log.LogWarning("Failed sending a server message: {0}", e.Message);
 		}
 	}
 }
