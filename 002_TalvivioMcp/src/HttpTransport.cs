@@ -430,9 +430,8 @@ namespace Talvivio.Mcp
 			{
 				return;
 			}
-			// Code points 123 and 91 are '{' and '['. A batch array is queued as one line and is
-			// not split into its parts.
-			if (t[0] == Convert.ToChar(123) || t[0] == Convert.ToChar(91))
+			// A batch array is queued as one line and is not split into its parts.
+			if (t[0] == '{' || t[0] == '[')
 			{
 				// El cuerpo arranca como un objeto o un arreglo de JSON, y ninguna linea
 				// de un evento SSE puede arrancar asi (toda empieza con 'data:'). Entrar
@@ -444,9 +443,9 @@ namespace Talvivio.Mcp
 			StringBuilder oEvent = new StringBuilder();
 			// The data: lines of one event are joined into one message, and a blank line closes
 			// the event, so each event of the body reaches the inbox on its own.
-			foreach (string cRawLine in t.Split(Convert.ToChar(10)))
+			foreach (string cRawLine in t.Split('\n'))
 			{
-				string cLine = cRawLine.TrimEnd(Convert.ToChar(13));
+				string cLine = cRawLine.TrimEnd('\r');
 				if (cLine.Length == 0 && oEvent.Length > 0)
 				{
 					_inbox.Enqueue(oEvent.ToString());
