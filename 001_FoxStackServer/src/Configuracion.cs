@@ -267,11 +267,11 @@ namespace FoxStack.Server
     public string FueraPorOpcion(string id)
     {
       if (string.IsNullOrWhiteSpace(id)) return null;
-      string certero = id.ToLowerInvariant();
+      string buscado = id.ToLowerInvariant();
       // Exclude is tested first, so an id in both lists reads "excluded by --exclude".
-      if (Excluir != null && Excluir.Contains(certero)) return "excluded by --exclude";
+      if (Excluir != null && Excluir.Contains(buscado)) return "excluded by --exclude";
       // An empty --only list means no restriction, not "publish nothing".
-      if (Solo != null && Solo.Count > 0 && !Solo.Contains(certero)) return "not in --only";
+      if (Solo != null && Solo.Count > 0 && !Solo.Contains(buscado)) return "not in --only";
       return null;
     }
 

@@ -13,7 +13,7 @@ public static int Start(string[] args)
     // Los verbos que no son el servidor MCP se despachan antes de todo lo demás.
     if (args != null && args.Length > 0 && Verbos.EsVerbo(args[0]))
     {
-        Verbos verbo = new Verbos(System.Console.Out, System.Console.Error, Ayuda.RutaDelExe());
+        Verbos verbo = new Verbos(Console.Out, Console.Error, Ayuda.RutaDelExe());
         return verbo.Ejecutar(args);
     }
 
@@ -54,7 +54,7 @@ public static int Start(string[] args)
 
     // Registers the code-page provider so non-UTF encodings become available; it runs only once
     // the early exits are past and before any configuration is read.
-    System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+    Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
     // La configuración se lee y se acaba de leer en esta ráfaga: si está mal, mejor salir con un error claro que arrancar medio roto.
     Configuracion cfg;

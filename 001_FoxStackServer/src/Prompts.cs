@@ -23,7 +23,7 @@ public class Prompts
     /// be chained. Each handler builds its text from the arguments alone and finishes
     /// synchronously. The token is accepted only to match the handler shape.
     /// </summary>
-    public Talvivio.Mcp.Server.McpServer Registrar(Talvivio.Mcp.Server.McpServer servidor)
+    public McpServer Registrar(McpServer servidor)
     {
         // The third value of each McpPromptArg marks the argument as required. Here "resource" is
         // the only optional one, and CrearApiRest changes its steps when it is blank.
@@ -51,7 +51,7 @@ public class Prompts
             {
                 new McpPromptArg("path", "File or folder with the code to migrate", true),
             },
-            (args, ct) => MigrarAsTalvivioHttp(args, ct));
+            (args, ct) => MigrarATalvivioHttp(args, ct));
 
         servidor.AddPrompt("add-tests",
             "Add tests to a VFP .prg with FoxProof, the current runner.",
@@ -71,9 +71,9 @@ public class Prompts
         // The fallbacks here are "MyApi" for the name and the empty string for folder and
         // resource. All three values are inserted into the text as received, with nothing escaped
         // or trimmed.
-        var name = Talvivio.Mcp.Server.McpArgs.Str(args, "name", "MyApi");
-        var folder = Talvivio.Mcp.Server.McpArgs.Str(args, "folder", "");
-        var resource = Talvivio.Mcp.Server.McpArgs.Str(args, "resource", "");
+        var name = McpArgs.Str(args, "name", "MyApi");
+        var folder = McpArgs.Str(args, "folder", "");
+        var resource = McpArgs.Str(args, "resource", "");
 
         var sb = new StringBuilder();
         sb.Append("We are going to create a REST API with FoxServer called '" + name + "' in '" + folder + "'.");
@@ -123,7 +123,7 @@ public class Prompts
     {
         // An empty "project" yields a prompt that names the folder as ''. The steps still apply,
         // because step 1 asks the model to inspect the project with foxserver_info.
-        var projFolder = Talvivio.Mcp.Server.McpArgs.Str(args, "project", "");
+        var projFolder = McpArgs.Str(args, "project", "");
 
         var sb = new StringBuilder();
         sb.Append("We are going to expose over MCP what the FoxServer project in '" + projFolder + "' already does.");
@@ -151,9 +151,9 @@ public class Prompts
 
     // ---- migrate XMLHTTP to Talvivio.HttpRequest ----
 
-    private Task<string> MigrarAsTalvivioHttp(JsonNode args, CancellationToken ct)
+    private Task<string> MigrarATalvivioHttp(JsonNode args, CancellationToken ct)
     {
-        var path = Talvivio.Mcp.Server.McpArgs.Str(args, "path", "");
+        var path = McpArgs.Str(args, "path", "");
 
         var sb = new StringBuilder();
         sb.Append("We are going to migrate the HTTP code in '" + path + "' from Microsoft.XMLHTTP to Talvivio.HttpRequest.");
@@ -190,7 +190,7 @@ public class Prompts
 
     private Task<string> PonerTests(JsonNode args, CancellationToken ct)
     {
-        var prg = Talvivio.Mcp.Server.McpArgs.Str(args, "prg", "");
+        var prg = McpArgs.Str(args, "prg", "");
 
         var sb = new StringBuilder();
         sb.Append("We are going to add tests to '" + prg + "' with FoxProof.");

@@ -62,7 +62,7 @@ namespace FoxStack.Server
             NombresDeTools = new List<string>();
             ProblemasDeRecursos = new List<string>();
             UrisDeRecursos = new List<string>();
-            Estado = "ok";
+            Estado = Proveedores.OK;
             Tools = 0;
         }
         public Proveedor Marca(string estado, string motivo)

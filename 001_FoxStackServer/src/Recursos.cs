@@ -151,8 +151,6 @@ public class Recursos
         }
 
         string mime = Json.Cadena(entrada, "mime", "text/markdown")!;
-        // Copied into a local so the lambda captures this entry's path and not a later value.
-        string ruta = completa;
 
         servidor.AddResource(new McpResource(uri, nombre, descripcion, mime,
             (string u, CancellationToken ct) =>
@@ -160,7 +158,7 @@ public class Recursos
                 // Se lee en cada petición y no se cachea: es un fichero
                 // pequeño y el autor del servidor edita el contenido sin
                 // reiniciar nada.
-                return Task.FromResult(LeerFichero(ruta));
+                return Task.FromResult(LeerFichero(completa));
             }));
 
         _cuantos++;
@@ -347,12 +345,11 @@ public class Recursos
             string uri = "foxstack://" + p.Id + "/" + Slug(nombre);
 
             string mime = Json.Cadena(e, "mime", "text/markdown")!;
-            string ruta = completa;
 
             try
             {
                 servidor.AddResource(new McpResource(uri, nombre, descripcion, mime,
-                    (string u, CancellationToken ct) => Task.FromResult(LeerFichero(ruta))));
+                    (string u, CancellationToken ct) => Task.FromResult(LeerFichero(completa))));
             }
             catch (Exception)
             {

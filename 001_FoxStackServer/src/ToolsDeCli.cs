@@ -31,7 +31,7 @@ namespace FoxStack.Server
         private McpServer _servidor;
 
         // Hijos MCP, indexados por id.
-        private System.Collections.Generic.Dictionary<String, McpChildren> _hijos;
+        private Dictionary<String, McpChildren> _hijos;
 
         // Las URIs de las instrucciones enteras, para quitarlas si cambian. Son
         // resources propios del servidor, no los de algún hijo.
@@ -41,7 +41,7 @@ namespace FoxStack.Server
         private String _instrucciones;
 
         // El tope de longitud de las instrucciones que se le ponen al servidor.
-        public Int32 TopeDeInstrucciones { get; set; } = 16000;
+        public Int32 TopeDeInstrucciones { get; set; } = TOPE_INSTRUCCIONES;
 
         // Los bloques de la última puesta de instrucciones: uno por hijo, con su
         // longitud y si entró entero, recortado u omitido.
@@ -114,7 +114,7 @@ namespace FoxStack.Server
             _cfg = cfg;
             _proveedores = proveedores ?? new List<Proveedor>();
             _recursos = new Recursos(cfg);
-            _hijos = new System.Collections.Generic.Dictionary<String, McpChildren>(StringComparer.OrdinalIgnoreCase);
+            _hijos = new Dictionary<String, McpChildren>(StringComparer.OrdinalIgnoreCase);
         }
 
         public List<Proveedor> ListaDeProveedores
@@ -188,10 +188,8 @@ namespace FoxStack.Server
             foreach (Proveedor prov in _proveedores)
             {
                 if (!EmpiezaARegistrar(prov)) continue;
-                Proveedor este = prov;
-                aPreparar.Add(este);
-                // 'este' is a separate local so each lambda captures its own provider.
-                tareas.Add(Task.Run(() => Preparar(este)));
+                aPreparar.Add(prov);
+                tareas.Add(Task.Run(() => Preparar(prov)));
             }
             if (tareas.Count > 0)
             {
@@ -214,7 +212,7 @@ namespace FoxStack.Server
                     // Example: MsDeArranque 2500 gives "3 s". Nothing outside a lock touches the
                     // provider here; its late publication goes through PublicarTarde, which takes
                     // the lock.
-                    p.Marca("starting", "still starting after " + ((Int32)Math.Ceiling(MsDeArranque / 1000d)).ToString() + " s; its tools are published when it finishes, and announced with notifications/tools/list_changed");
+                    p.Marca(Proveedores.STARTING, "still starting after " + ((Int32)Math.Ceiling(MsDeArranque / 1000d)).ToString() + " s; its tools are published when it finishes, and announced with notifications/tools/list_changed");
                     // The continuation runs whether the task succeeded or faulted; PublicarTarde
                     // tells the two apart.
                     tarea.ContinueWith(hecha => PublicarTarde(p, hecha));
@@ -240,7 +238,7 @@ namespace FoxStack.Server
             p.RecursosDelHijo = null;
             // Only providers that are not excluded and loaded with status "ok" are prepared; the
             // rest are listed but publish nothing.
-            return !p.Fuera && p.Estado == "ok";
+            return !p.Fuera && p.Estado == Proveedores.OK;
         }
 
         private Preparado Preparar(Proveedor p)
@@ -280,7 +278,7 @@ namespace FoxStack.Server
             {
                 // The status depends on the kind: a failed child is "child_down", a failed CLI
                 // description is "describe_failed".
-                p.Marca(p.Kind == "mcp" ? "child_down" : "describe_failed", "it could not be started: " + prep.Fallo);
+                p.Marca(p.Kind == "mcp" ? Proveedores.CHILD_DOWN : Proveedores.DESCRIBE_FAILED, "it could not be started: " + prep.Fallo);
                 return;
             }
             if (p.Kind == "cli")
@@ -330,7 +328,7 @@ namespace FoxStack.Server
                     String recursosAntes = CatalogoDeRecursos(_servidor);
                     // Clears the "starting" mark before publishing; Publicar may set a failure
                     // status again.
-                    p.Marca("ok", null);
+                    p.Marca(Proveedores.OK, null);
                     Publicar(p, prep);
                     ActualizaInstrucciones();
                     cambianTools = toolsAntes != Catalogo(_servidor);
@@ -436,7 +434,7 @@ namespace FoxStack.Server
             p.Version = descripcion.Version;
             if (descripcion.Problema != null)
             {
-                p.Marca("describe_failed", descripcion.Problema);
+                p.Marca(Proveedores.DESCRIBE_FAILED, descripcion.Problema);
                 return;
             }
             // A provider is sealed when it has a holder; only unsealed providers get a mark
@@ -453,10 +451,8 @@ namespace FoxStack.Server
             List<String> publicados = new List<String>();
             try
             {
-                foreach (ComandoCli comando in descripcion.Comandos)
+                foreach (ComandoCli cmd in descripcion.Comandos)
                 {
-                    // Copied to a local so every handler captures its own command.
-                    ComandoCli cmd = comando;
                     String exe = p.Exe;
                     if (p.EsExcluido(cmd.Nombre)) continue;
                     // Execution commands are not published without --allow-execution; stack_call
@@ -491,7 +487,7 @@ namespace FoxStack.Server
                 {
                     servidor.RemoveTool(nombre);
                 }
-                p.Marca("describe_failed", "its commands could not be published: " + ex.Message);
+                p.Marca(Proveedores.DESCRIBE_FAILED, "its commands could not be published: " + ex.Message);
                 return;
             }
             p.Tools = publicados.Count;
@@ -552,15 +548,15 @@ namespace FoxStack.Server
 
         private static String EstadoDeUnRechazo(String codigo)
         {
-            if (codigo == "launch_failed" || codigo == "no_greeting")
+            if (codigo == McpChildRejection.LAUNCH_FAILED || codigo == McpChildRejection.NO_GREETING)
             {
-                return "child_down";
+                return Proveedores.CHILD_DOWN;
             }
-            if (codigo == "command_not_found" || codigo == "invalid_command_path")
+            if (codigo == McpChildRejection.COMMAND_NOT_FOUND || codigo == McpChildRejection.INVALID_COMMAND_PATH)
             {
-                return "no_exe";
+                return Proveedores.NO_EXE;
             }
-            return "invalid";
+            return Proveedores.INVALID;
         }
 
         // Quita del servidor todo lo que publicó un proveedor.
@@ -597,7 +593,7 @@ namespace FoxStack.Server
                 }
                 // Removes every tool with the children's prefix, also those not listed in
                 // NombresDeTools, since children publish them themselves.
-                String prefijo = p.Prefix + "__";
+                String prefijo = p.Prefix + McpChildToolName.SEPARATOR;
                 foreach (McpTool tool in _servidor.Tools())
                 {
                     if (tool.Name.StartsWith(prefijo, StringComparison.Ordinal))
@@ -809,7 +805,7 @@ namespace FoxStack.Server
                     p.Tools = estado.Published;
                     if (estado.Alive)
                     {
-                        p.Marca("ok", null);
+                        p.Marca(Proveedores.OK, null);
                     }
                     else
                     {
@@ -826,7 +822,7 @@ namespace FoxStack.Server
                         {
                             motivo = motivo + "; it can be relaunched in " + estado.RelaunchWaitSeconds.ToString() + " s";
                         }
-                        p.Marca("child_down", motivo);
+                        p.Marca(Proveedores.CHILD_DOWN, motivo);
                     }
                 }
             }
@@ -1290,7 +1286,7 @@ namespace FoxStack.Server
                 }
                 // Children's tools are not in NombresDeTools, so they are recognized by their
                 // prefix; anything else counts as own.
-                if (p.Kind == "mcp" && !p.Fuera && nombre.StartsWith(p.Prefix + "__", StringComparison.Ordinal))
+                if (p.Kind == "mcp" && !p.Fuera && nombre.StartsWith(p.Prefix + McpChildToolName.SEPARATOR, StringComparison.Ordinal))
                 {
                     return p.Id;
                 }
@@ -1511,7 +1507,7 @@ namespace FoxStack.Server
             List<BloqueDeHijo> bloques = new List<BloqueDeHijo>();
             foreach (Proveedor p in _proveedores)
             {
-                if (p.Kind != "mcp" || p.Fuera || p.Estado != "ok") continue;
+                if (p.Kind != "mcp" || p.Fuera || p.Estado != Proveedores.OK) continue;
                 McpChildren hijos = HijosDe(p.Id);
                 if (hijos == null || hijos.Alive.Count == 0) continue;
                 McpChild hijo = hijos.Alive[0];
