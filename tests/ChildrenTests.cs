@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 using Talvivio.Mcp.Server;
 using Xunit;
 
-// 003: child MCP servers through McpChildren, published on a parent McpServer.
+// Talvivio.Mcp.Server: child MCP servers through McpChildren, published on a parent McpServer.
 public class ChildrenTests
 {
     private static McpChildren Arranca(params McpChildSpec[] specs)

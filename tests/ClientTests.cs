@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using Talvivio.Mcp;
 using Xunit;
 
-// 002: McpSession + HttpTransport against the Streamable HTTP stand-in.
+// Talvivio.Mcp: McpSession + HttpTransport against the Streamable HTTP stand-in.
 public class ClientTests
 {
     private static (Programa, string) Servidor(bool sse)

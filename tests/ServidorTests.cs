@@ -9,7 +9,7 @@ using System.Threading.Tasks;
 using Talvivio.Mcp.Server;
 using Xunit;
 
-// 001: every job of the server, foxstack started as a process and spoken to over stdio.
+// foxstack: every job of the server, foxstack started as a process and spoken to over stdio.
 public class ServidorTests
 {
     private const string INIT = "{\"protocolVersion\":\"2025-06-18\",\"capabilities\":{},\"clientInfo\":{\"name\":\"tests\",\"version\":\"1\"}}";

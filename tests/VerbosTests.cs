@@ -2,7 +2,7 @@ using System.IO;
 using System.Text.Json.Nodes;
 using Xunit;
 
-// 001: the start-up surface and the verbs of foxstack, through the process.
+// foxstack: the start-up surface and the verbs of foxstack, through the process.
 public class VerbosTests
 {
     [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for a child MCP server of a kind "mcp" provider (any MCP server over stdio), built on 003's McpServer.
+// Stand-in for a child MCP server of a kind "mcp" provider (any MCP server over stdio), built on Talvivio.Mcp.Server's McpServer.
 // Usage: ChildMcpServer [--instructions "<text>"] [--name <server name>]
 //   tools: echo (answers with its text); resource: stub://notes (a short text).
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for a remote Streamable HTTP MCP server (none can be had here): answers on 127.0.0.1 with 003's McpServer.
+// Stand-in for a remote Streamable HTTP MCP server (none can be had here): answers on 127.0.0.1 with Talvivio.Mcp.Server's McpServer.
 // Usage: dotnet run --project stubs/HttpMcpServer -- [--port 8765] [--sse]
 //   POST  one JSON-RPC message -> its reply as application/json (or text/event-stream with --sse, where the
 //         messages the server sends while answering, such as echo's log, go first on the same stream);
